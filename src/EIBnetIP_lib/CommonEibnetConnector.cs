@@ -4,12 +4,7 @@ using System.Net;
 using EIBA.Interop.Falcon;
 using Eiba.Interop.EibaLog;
 
-using Knx.EibnetIp.Transport;
-using Knx.EibnetIp.Transport.Queue;
-using Knx.EibnetIp.Common;
 using Knx.EibnetIp.Types;
-using Knx.EibnetIp.Exception;
-using Knx.EibnetIp.AddressParameters;
 using Knx.EibnetIp.Enumerator;
 
 namespace FalconEibnetEdi

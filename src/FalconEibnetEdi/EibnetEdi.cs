@@ -2,11 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using Knx.Dit;
 using Knx.EibnetIp.Types;
 using System.Diagnostics;
 using EIBA.Interop.Falcon;
-using CommonEibnetTypes;
 
 namespace FalconEibnetEdi
 {

@@ -1500,7 +1500,7 @@ namespace FalconEibnetEdi
 
 			public int GetCookie()
 			{
-				return (int)ptrComObj;
+				return unchecked((int)ptrComObj.ToInt64());
 			}
 		}
 		#endregion
@@ -1571,13 +1571,13 @@ namespace FalconEibnetEdi
 						n = lstDiagTelegrams.Count;
 					int fmSize = Marshal.SizeOf(typeof(EdiDiagnosticcEmiTelegram));
 					IntPtr fm = Marshal.AllocCoTaskMem(fmSize * n);
-					Marshal.WriteInt32(ppMsgs, fm.ToInt32());
+					Marshal.WriteIntPtr(ppMsgs, fm);
 					plMessages = n;
 					int src = lstDiagTelegrams.Count - 1;
 					// iterate in reverse order, so the newest telegrams are returned
 					for (int i = n - 1; i >= 0; i--)
 					{
-						Marshal.StructureToPtr(lstDiagTelegrams[src], new System.IntPtr(fm.ToInt32() + i * fmSize), false);
+						Marshal.StructureToPtr(lstDiagTelegrams[src], new System.IntPtr(fm.ToInt64() + i * fmSize), false);
 						src--;
 					}
 				}

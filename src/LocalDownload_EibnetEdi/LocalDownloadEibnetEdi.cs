@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Runtime.InteropServices;
 using EIBA.Interop.Falcon;
+using OperatingSystem = EIBA.Interop.Falcon.OperatingSystem;
 using System.Runtime.InteropServices.ComTypes;
 
 namespace FalconEibnetEdi

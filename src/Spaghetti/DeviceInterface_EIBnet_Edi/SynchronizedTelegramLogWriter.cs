@@ -24,7 +24,7 @@ namespace FalconEibnetEdi
 					// irgendeine Exception, kann ignoriert werden, wenn nicht, erfolgt der Log ins root-directory
 				}
 				theThisPointer = System.Runtime.InteropServices.Marshal.GetIUnknownForObject(theThis);
-				this._filename += System.String.Format("Telegrams_{0}.hlg", theThisPointer.ToInt32().ToString("x8"));
+				this._filename += System.String.Format("Telegrams_{0}.hlg", theThisPointer.ToInt64().ToString("x8"));
 
 				string slashed_filename = this._filename.Replace("\\", "/");	// nötig!
 				string mutex_name = System.String.Format("EIBA-fsync-{0}", slashed_filename);

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 
 using EIBA.Interop.Falcon;
-using EIBA.Interop.Eiba.Log;
 
 using Knx.EibnetIp;
 using Knx.EibnetIp.CoreImpl;
@@ -15,7 +14,6 @@ using Knx.EibnetIp.Types;
 using Knx.Auxiliary;
 
 using Knx.cEMI;
-using Knx.cEMI.Apci;
 
 using Knx.EibnetIp.DeviceManagementImpl;
 
@@ -1719,7 +1717,7 @@ namespace FalconEibnetEdi
 			/// <returns>the unique id fpr this external system sink</returns>
 			public int GetCookie()
 			{
-				return ptrComObj.ToInt32();	
+				return unchecked((int)ptrComObj.ToInt64());	
 			}
 		};
 
@@ -1969,7 +1967,7 @@ namespace FalconEibnetEdi
 					IntPtr psatMsgs = Marshal.AllocCoTaskMem(iMemSize*messages);
 					
 					// write pointer at ppMsgs location
-					Marshal.WriteInt32(ppMsgs, psatMsgs.ToInt32());
+					Marshal.WriteIntPtr(ppMsgs, psatMsgs);
 
 					// set plMessages
 					plMessages = messages;
@@ -1978,7 +1976,7 @@ namespace FalconEibnetEdi
 					int lastIndex = lstDiagTelegrams.Count - 1;
 					for (int i = messages - 1; i >= 0; i--)
 					{					
-						Marshal.StructureToPtr((EdiDiagnosticcEmiTelegram)lstDiagTelegrams[lastIndex], new IntPtr(psatMsgs.ToInt32() + (i*iMemSize)), false);
+						Marshal.StructureToPtr((EdiDiagnosticcEmiTelegram)lstDiagTelegrams[lastIndex], new IntPtr(psatMsgs.ToInt64() + (i*iMemSize)), false);
 						lastIndex--;
 					}
 				}

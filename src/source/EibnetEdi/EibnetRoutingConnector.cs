@@ -1311,14 +1311,14 @@ namespace FalconEibnetEdi
 					// now try to allocate memory for them
 					int tSize = Marshal.SizeOf(typeof (EIBA.Interop.Falcon.EdiDiagnosticcEmiTelegram));
 					IntPtr memBlock = Marshal.AllocCoTaskMem(tSize * nMessages);
-					Marshal.WriteInt32(ppMsgs, memBlock.ToInt32());
+					Marshal.WriteIntPtr(ppMsgs, memBlock);
                     
 					plMessages = nMessages;
 
 					int i1 = lstDiagTelegrams.Count - 1;
 					for (int i2 = nMessages - 1; i2 >= 0; --i2)
 					{
-						Marshal.StructureToPtr((EIBA.Interop.Falcon.EdiDiagnosticcEmiTelegram) lstDiagTelegrams[i1], new IntPtr(memBlock.ToInt32() + i2 * tSize), false);
+						Marshal.StructureToPtr((EIBA.Interop.Falcon.EdiDiagnosticcEmiTelegram) lstDiagTelegrams[i1], new IntPtr(memBlock.ToInt64() + i2 * tSize), false);
 						--i1;
 					}
 				}
@@ -1575,7 +1575,7 @@ namespace FalconEibnetEdi
 
 			public int GetCookie()
 			{
-				return _ptrComObj.ToInt32();
+				return unchecked((int)_ptrComObj.ToInt64());
 			}
 		}
 
