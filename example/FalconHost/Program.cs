@@ -83,7 +83,14 @@ namespace FalconHost
 				foreach (string sFrame in lstFrames)
 				{
 					Console.WriteLine("-> " + sFrame);
-					Console.WriteLine("Write = " + ((IEdicEmi)edi).Write(CreateFalconMessage2(sFrame)));
+					try
+					{
+						Console.WriteLine("Write = " + ((IEdicEmi)edi).Write(CreateFalconMessage2(sFrame)));
+					}
+					catch (COMException ex)
+					{
+						Console.WriteLine("Write: COMException 0x" + ex.ErrorCode.ToString("X8") + ": " + ex.Message);
+					}
 				}
 
 				Thread.Sleep(nListenSeconds * 1000);

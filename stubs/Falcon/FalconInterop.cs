@@ -83,12 +83,19 @@ namespace EIBA.Interop.Falcon
 		void NewMessage(FalconMessage2 newVal);
 	}
 
+	/// <summary>the host's network-management object, a COM object (SetLocalAddress casts to it and releases it)</summary>
+	[ComImport]
+	[Guid("8E3F1C52-6A0D-4B7E-9C24-D15A0B7E3F61")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	public interface INetworkManagementCustom
 	{
 		void ReadNetworkParameter(int IndividualAddress, int Timeout, eEmiMessageCode eMessageCode, int ParameterType,
 			NetworkParameterData Parameter, out int plCount, out IntPtr ppData);
 	}
 
+	[ComImport]
+	[Guid("8E3F1C53-6A0D-4B7E-9C24-D15A0B7E3F61")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	public interface INetworkManagementInternal
 	{
 		bool PingIndividualAddress(uint IndividualAddress);

@@ -6,6 +6,9 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using EIBA.Interop.Falcon;
+using Knx.cEMI;
+using Knx.EibnetIp.CoreImpl;
+using Knx.EibnetIp.Types;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -135,6 +138,45 @@ namespace FalconEibnetEdi.Tests
 		public static uint HResult(Action action)
 		{
 			return unchecked((uint)Assert.Throws<COMException>(action).ErrorCode);
+		}
+
+		/// <summary>another client of the device: a link layer tunnel</summary>
+		public static CTunnelingConnection Tunnel()
+		{
+			CTunnelingConnection con = new CTunnelingConnection(
+				new DeviceInfo("", new CIpv4Hpai(IPAddress.Loopback, 3671), IPAddress.Loopback), false);
+			con.TunnelingLayer = TunnelingKnxLayer.TL_LINK;
+			con.Connect();
+			return con;
+		}
+
+		public static void Send(CEibnetIpConnection con, string sHex)
+		{
+			cEmiData data = new cEmiData();
+			data.cEmiTel = new cEmiTelegram(Hex(sHex));
+			con.Write(data);
+		}
+
+		/// <summary>IEdiDiagnostic.GetMessages as Falcon calls it: the block it gets, read and freed</summary>
+		public static EdiDiagnosticcEmiTelegram[] GetMessages(IEdiDiagnostic edi, int nMax)
+		{
+			IntPtr ppMsgs = Marshal.AllocHGlobal(IntPtr.Size);
+			try
+			{
+				int nCount;
+				edi.GetMessages(nMax, out nCount, ppMsgs);
+				IntPtr block = Marshal.ReadIntPtr(ppMsgs);
+				int nSize = Marshal.SizeOf(typeof(EdiDiagnosticcEmiTelegram));
+				EdiDiagnosticcEmiTelegram[] result = new EdiDiagnosticcEmiTelegram[nCount];
+				for (int i = 0; i < nCount; i++)
+					result[i] = (EdiDiagnosticcEmiTelegram)Marshal.PtrToStructure(new IntPtr(block.ToInt64() + i * nSize), typeof(EdiDiagnosticcEmiTelegram));
+				Marshal.FreeCoTaskMem(block);
+				return result;
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(ppMsgs);
+			}
 		}
 	}
 }
