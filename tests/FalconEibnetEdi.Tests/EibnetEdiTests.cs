@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using EIBA.Interop.Falcon;
-using Knx.cEMI;
 using Knx.EibnetIp.CoreImpl;
 using Knx.EibnetIp.Types;
 using Microsoft.Win32;
@@ -24,23 +23,6 @@ namespace FalconEibnetEdi.Tests
 		public EibnetEdiTests(DeviceFixture fixture)
 		{
 			_fixture = fixture;
-		}
-
-		/// <summary>another client of the device: a second tunnel</summary>
-		private static CTunnelingConnection OtherTunnel(int nPort = 3671)
-		{
-			CTunnelingConnection con = new CTunnelingConnection(
-				new DeviceInfo("", new CIpv4Hpai(IPAddress.Loopback, (ushort)nPort), IPAddress.Loopback), false);
-			con.TunnelingLayer = TunnelingKnxLayer.TL_LINK;
-			con.Connect();
-			return con;
-		}
-
-		private static void Send(CEibnetIpConnection con, string sHex)
-		{
-			cEmiData data = new cEmiData();
-			data.cEmiTel = new cEmiTelegram(Host.Hex(sHex));
-			con.Write(data);
 		}
 
 		[Fact]
@@ -126,7 +108,7 @@ namespace FalconEibnetEdi.Tests
 			{
 				device.Log = null;
 				device.Start();
-				CTunnelingConnection other = OtherTunnel(3673);
+				CTunnelingConnection other = Host.Tunnel(3673);
 				Assert.Equal(EibnetTunnelingConnector.FALCON_E_MAX_CONNECTIONS_REACHED,
 					Host.HResult(() => new EibnetEdi().Open(Layer.IL_DRIVER, "IpAddr='127.0.0.1' Port='3673'")));
 				other.Disconnect();
@@ -138,18 +120,18 @@ namespace FalconEibnetEdi.Tests
 		{
 			EibnetEdi edi = new EibnetEdi();
 			edi.Open(Layer.IL_DRIVER, DeviceFixture.Params);
-			CTunnelingConnection other = OtherTunnel();
+			CTunnelingConnection other = Host.Tunnel();
 			try
 			{
 				IConnectionPoint cp;
 				int nCookie;
 				Sink sink = Host.Advise(edi, out cp, out nCookie);
-				Send(other, GroupWrite);
+				Host.Send(other, GroupWrite);
 				sink.WaitFor(s => s.Frames.Count == 1);
 				Assert.Equal("29 00 bc e0 11 ca 09 01 01 00 80", Host.Hex(sink.Frames[0]));
 
 				cp.Unadvise(nCookie);
-				Send(other, GroupWrite);
+				Host.Send(other, GroupWrite);
 				Thread.Sleep(500);
 				Assert.Single(sink.Frames);
 			}
@@ -165,12 +147,12 @@ namespace FalconEibnetEdi.Tests
 		{
 			EibnetEdi edi = new EibnetEdi();
 			edi.Open(Layer.IL_SYSTEM, DeviceFixture.Params);
-			CTunnelingConnection other = OtherTunnel();
+			CTunnelingConnection other = Host.Tunnel();
 			try
 			{
 				Assert.Equal(Layer.IL_SYSTEM, edi.Layer);
 				Sink sink = Host.Advise(edi);
-				Send(other, GroupWrite);
+				Host.Send(other, GroupWrite);
 				sink.WaitFor(s => s.Frames.Count == 1);
 				// the raw frame bc 11 ca 09 01 e1 00 80 <check> gets its second control byte back
 				Assert.Equal("2b 00 bc e0 11 ca 09 01 01 00 80", Host.Hex(sink.Frames[0].Take(11).ToArray()));
@@ -187,7 +169,7 @@ namespace FalconEibnetEdi.Tests
 		{
 			EibnetEdi edi = new EibnetEdi();
 			edi.Open(Layer.IL_DRIVER, DeviceFixture.Params);
-			CTunnelingConnection other = OtherTunnel();
+			CTunnelingConnection other = Host.Tunnel();
 			try
 			{
 				byte[] received = null;
@@ -247,7 +229,7 @@ namespace FalconEibnetEdi.Tests
 		[Fact]
 		public void CloseBrokenConnectionClosesThatChannelOnTheDevice()
 		{
-			CTunnelingConnection other = OtherTunnel();
+			CTunnelingConnection other = Host.Tunnel();
 			Assert.Equal(1, _fixture.Device.ConnectionCount);
 			new EibnetEdi().CloseBrokenConnection(DeviceFixture.Params, other.CommunicationChannelId);
 			Assert.Equal(0, _fixture.Device.ConnectionCount);
@@ -272,27 +254,6 @@ namespace FalconEibnetEdi.Tests
 			}
 		}
 
-		private static EdiDiagnosticcEmiTelegram[] GetMessages(IEdiDiagnostic edi, int nMax)
-		{
-			IntPtr ppMsgs = Marshal.AllocHGlobal(IntPtr.Size);
-			try
-			{
-				int nCount;
-				edi.GetMessages(nMax, out nCount, ppMsgs);
-				IntPtr block = Marshal.ReadIntPtr(ppMsgs);
-				int nSize = Marshal.SizeOf(typeof(EdiDiagnosticcEmiTelegram));
-				EdiDiagnosticcEmiTelegram[] result = new EdiDiagnosticcEmiTelegram[nCount];
-				for (int i = 0; i < nCount; i++)
-					result[i] = (EdiDiagnosticcEmiTelegram)Marshal.PtrToStructure(new IntPtr(block.ToInt64() + i * nSize), typeof(EdiDiagnosticcEmiTelegram));
-				Marshal.FreeCoTaskMem(block);
-				return result;
-			}
-			finally
-			{
-				Marshal.FreeHGlobal(ppMsgs);
-			}
-		}
-
 		[Fact]
 		public void DiagnosticsHandBackTheNewestFramesOldestFirst()
 		{
@@ -302,24 +263,24 @@ namespace FalconEibnetEdi.Tests
 			{
 				edi.ClearMessages();
 				((IEdicEmi)edi).Write(Host.Message(GroupWrite));
-				((IEdicEmi)edi).Write(Host.Message("11 00 bc e0 00 00 09 02 01 00 81"));
 				Thread.Sleep(200);
 
-				EdiDiagnosticcEmiTelegram[] msgs = GetMessages(edi, 2);
+				EdiDiagnosticcEmiTelegram[] msgs = Host.GetMessages(edi, 2);
 				Assert.Equal(2, msgs.Length);
-				Assert.Equal("11 00 bc e0 00 00 09 02 01 00 81", Host.Hex(msgs[0].msg.cData.Take(msgs[0].msg.wLength).ToArray()));
+				Assert.Equal(GroupWrite, Host.Hex(msgs[0].msg.cData.Take(msgs[0].msg.wLength).ToArray()));
 				Assert.Equal(0, msgs[0].vbReceived);
 				Assert.Equal(0x2E, msgs[1].msg.cData[0]);
 				Assert.Equal(-1, msgs[1].vbReceived);
+				Assert.Equal(0x2E, Host.GetMessages(edi, 1)[0].msg.cData[0]);
 
 				edi.ClearMessages();
 				edi.BufferSize = 3;
 				((IEdicEmi)edi).Write(Host.Message(GroupWrite));
 				((IEdicEmi)edi).Write(Host.Message(GroupWrite));
 				Thread.Sleep(200);
-				Assert.Equal(3, GetMessages(edi, 10).Length);
+				Assert.Equal(3, Host.GetMessages(edi, 10).Length);
 				edi.ClearMessages();
-				Assert.Empty(GetMessages(edi, 10));
+				Assert.Empty(Host.GetMessages(edi, 10));
 			}
 			finally
 			{

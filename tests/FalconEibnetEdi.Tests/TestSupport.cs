@@ -141,10 +141,10 @@ namespace FalconEibnetEdi.Tests
 		}
 
 		/// <summary>another client of the device: a link layer tunnel</summary>
-		public static CTunnelingConnection Tunnel()
+		public static CTunnelingConnection Tunnel(int nPort = 3671)
 		{
 			CTunnelingConnection con = new CTunnelingConnection(
-				new DeviceInfo("", new CIpv4Hpai(IPAddress.Loopback, 3671), IPAddress.Loopback), false);
+				new DeviceInfo("", new CIpv4Hpai(IPAddress.Loopback, (ushort)nPort), IPAddress.Loopback), false);
 			con.TunnelingLayer = TunnelingKnxLayer.TL_LINK;
 			con.Connect();
 			return con;

@@ -468,7 +468,7 @@ namespace FalconEibnetEdi
 			try
 			{
 				// check if file exists
-				reader = new XmlTextReader(GetConfigFileName());
+				reader = new XmlTextReader(File.OpenRead(GetConfigFileName()));
 				reader.XmlResolver = null;
 				reader.Read();
 				xmlDocument.Load(reader);
@@ -1061,7 +1061,7 @@ namespace FalconEibnetEdi
 			{
 				Thread.Sleep((int)((uint)_delayInMsBetweenSend - (tickCountVal - _lastTickCount)));
 			}
-			_lastTickCount = tickCountVal;
+			_lastTickCount = GetTickCount();
 			_routingCon.Write(tel);
 		}
 
