@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -158,20 +159,16 @@ namespace FalconEibnetEdi.Tests
 				other.OnReceiveData += (con, tel) => { lock (lstReceived) lstReceived.Add(Host.Hex(tel.Data.Take(tel.Length).ToArray())); };
 				Sink sink = Host.Advise(edi);
 
+				// sends are at least 20 ms apart (counted by GetTickCount in whole milliseconds): 4 writes take 3 gaps
+				Stopwatch watch = Stopwatch.StartNew();
 				for (int i = 1; i <= 4; i++)
 					Assert.Equal(DeviceWriteError.WriteOK, Write(edi, "11 00 bc e0 00 00 09 0" + i + " 01 00 80"));
+				Assert.True(watch.ElapsedMilliseconds >= 57, "4 sends in " + watch.ElapsedMilliseconds + " ms");
 				sink.WaitFor(s => s.Frames.Count == 8);
 				Assert.Equal(GroupWrite, Host.Hex(sink.Frames[0]));
 				Assert.Equal("2e 00 bc e0 ff 01 09 01 01 00 80", Host.Hex(sink.Frames[1]));
 				Assert.True(SpinWait.SpinUntil(() => { lock (lstReceived) return lstReceived.Count == 4; }, 3000));
 				Assert.Equal("29 00 bc e0 ff 01 09 01 01 00 80", lstReceived[0]);
-
-				// each L_Data.con is stamped right after its send (the first one late, by the JIT: from the second on);
-				// 20 ms apart, counted by GetTickCount in whole milliseconds
-				DateTime[] sent = sink.Messages.Where(m => m.rMessage.cData[0] == 0x2E).Skip(1)
-					.Select(m => DateTime.FromFileTime(((long)m.rTime.dwHighDateTime << 32) | m.rTime.dwLowDateTime)).ToArray();
-				double[] gaps = sent.Skip(1).Select((t, i) => (t - sent[i]).TotalMilliseconds).ToArray();
-				Assert.True(gaps.All(g => g >= 18.5), "sends apart by " + string.Join(", ", gaps) + " ms");
 			}
 			finally
 			{
