@@ -84,14 +84,7 @@ namespace KnxDevice
 		/// <summary>where each frame received and sent is written, one line each; null: nowhere</summary>
 		public TextWriter Log
 		{
-			get { return _log; }
 			set { _log = value == null ? null : TextWriter.Synchronized(value); }
-		}
-
-		/// <summary>the device's own endpoint (after Start, with the port actually bound)</summary>
-		public IPEndPoint EndPoint
-		{
-			get { return _endPoint; }
 		}
 
 		/// <summary>the number of open tunnel and device management connections</summary>

@@ -168,7 +168,6 @@ namespace Knx.EibnetIp.CoreImpl
 
 		public TestModeTypes TestMode
 		{
-			get { return _testMode; }
 			set { _testMode = value; }
 		}
 

@@ -61,16 +61,6 @@ namespace Knx.EibnetIp.RoutingImpl
 			get { return _bEnabled; }
 		}
 
-		public IPAddress GroupAddress
-		{
-			get { return _ipGroup; }
-		}
-
-		public IPAddress LocalAddress
-		{
-			get { return _ipLocal; }
-		}
-
 		/// <summary>joins the group and starts receiving; throws an ApplicationException when that fails</summary>
 		public void Enable()
 		{

@@ -35,16 +35,6 @@ namespace Knx.EibnetIp.Types
 			return nResult != 0 ? nResult : _portNumber.CompareTo(other._portNumber);
 		}
 
-		public override bool Equals(object obj)
-		{
-			return obj is CIpv4Hpai && CompareTo(obj) == 0;
-		}
-
-		public override int GetHashCode()
-		{
-			return ToString().GetHashCode();
-		}
-
 		public override string ToString()
 		{
 			return _ipAddress + ":" + _portNumber;
@@ -65,14 +55,12 @@ namespace Knx.EibnetIp.Types
 
 	public enum eTunnelTypeLayer : byte
 	{
-		eLinkLayer = 0x02,
 		eBusMonitoring = 0x80
 	}
 
 	/// <summary>status codes of a CONNECT_RESPONSE</summary>
 	public enum eConnectError : byte
 	{
-		e_no_error = 0x00,
 		e_connection_type_not_supported = 0x22,
 		e_connection_option_not_supported = 0x23,
 		e_connection_limit_exceeded = 0x24
@@ -80,20 +68,13 @@ namespace Knx.EibnetIp.Types
 
 	public class DeviceInfo
 	{
-		private string _sName;
 		private CIpv4Hpai _controlEndpoint;
 		private IPAddress _localAddress;
 
 		public DeviceInfo(string name, CIpv4Hpai controlEndpoint, IPAddress localAddress)
 		{
-			_sName = name;
 			_controlEndpoint = controlEndpoint;
 			_localAddress = localAddress;
-		}
-
-		public string Name
-		{
-			get { return _sName; }
 		}
 
 		public CIpv4Hpai ControlEndpoint

@@ -136,10 +136,6 @@ namespace EIBA.Interop.Falcon
 	[StructLayout(LayoutKind.Sequential)]
 	public struct FalconMessage
 	{
-		public ushort cMessageLength;
-		public FalconService eService;
-		public FalconMessageData rMessage;
-		public FalconTime rTime;
 	}
 
 	/// <summary>an entry of the diagnostic buffer</summary>

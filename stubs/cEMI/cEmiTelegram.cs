@@ -60,26 +60,23 @@ namespace Knx.cEMI
 			public eFrameType FrameType
 			{
 				get { return (_bValue & 0x80) != 0 ? eFrameType.Standard : eFrameType.Extended; }
-				set { _bValue = SetBit(_bValue, 0x80, value == eFrameType.Standard); }
 			}
 
 			/// <summary>bit 5, inverted: true = bit clear (repeat allowed; in an indication: a repeated frame),
 			/// false = bit set (do not repeat; in an indication: not a repeated frame)</summary>
 			public bool RepeatFlag
 			{
-				get { return (_bValue & 0x20) == 0; }
 				set { _bValue = SetBit(_bValue, 0x20, !value); }
 			}
 
 			/// <summary>bit 0: true = error (negative confirmation)</summary>
 			public bool ConfirmFlag
 			{
-				get { return (_bValue & 0x01) != 0; }
 				set { _bValue = SetBit(_bValue, 0x01, value); }
 			}
 		}
 
-		/// <summary>control field 2 (a copy: change it, then set it back through Ctrl2)</summary>
+		/// <summary>control field 2 (a copy, read through Ctrl2)</summary>
 		public struct CControlField2
 		{
 			public enum eAddressType { IndividualAddress, GroupAddress }
@@ -91,16 +88,10 @@ namespace Knx.cEMI
 				_bValue = bValue;
 			}
 
-			public byte Value
-			{
-				get { return _bValue; }
-			}
-
 			/// <summary>bit 7: set = group address, clear = individual address</summary>
 			public eAddressType AddressType
 			{
 				get { return (_bValue & 0x80) != 0 ? eAddressType.GroupAddress : eAddressType.IndividualAddress; }
-				set { _bValue = SetBit(_bValue, 0x80, value == eAddressType.GroupAddress); }
 			}
 		}
 
@@ -171,7 +162,6 @@ namespace Knx.cEMI
 		public CControlField2 Ctrl2
 		{
 			get { return new CControlField2(ByteAt(ServiceInformationStart + 1)); }
-			set { _rgData[ServiceInformationStart + 1] = value.Value; }
 		}
 
 		/// <summary>source address</summary>

@@ -227,6 +227,29 @@ namespace FalconEibnetEdi.Tests
 		}
 
 		[Fact]
+		public void CheckCommunicationOfALostConnectionWhoseDeviceIsGone()
+		{
+			const string sParams = "IpAddr='127.0.0.1' Port='3674'";
+			EibnetEdi edi = new EibnetEdi();
+			using (KnxDevice.Device device = new KnxDevice.Device(IPAddress.Loopback, 3674))
+			{
+				device.Log = null;
+				device.Start();
+				edi.Open(Layer.IL_DRIVER, sParams);
+				device.DropConnections();
+			}
+			try
+			{
+				Assert.True(SpinWait.SpinUntil(() => edi.State == ConnectionState.OpenUnconnected, 3000));
+				Assert.Equal(CommunicationFlags.FuncTypeDrv, edi.CheckCommunication(sParams));
+			}
+			finally
+			{
+				edi.Close();
+			}
+		}
+
+		[Fact]
 		public void CloseBrokenConnectionClosesThatChannelOnTheDevice()
 		{
 			CTunnelingConnection other = Host.Tunnel();
