@@ -68,14 +68,16 @@ namespace FalconHost
 					lstFrames.Add(args[i]);
 			}
 
+			bool bOpen = false;
+			IConnectionPoint cp = null;
+			int nCookie = 0;
 			try
 			{
 				Console.WriteLine("Open(" + eLayer + ") = " + edi.Open(eLayer, args[1]));
+				bOpen = true;
 
 				Guid iid = typeof(ICustomcEmiMessageEvent).GUID;
-				IConnectionPoint cp;
 				((IConnectionPointContainer)edi).FindConnectionPoint(ref iid, out cp);
-				int nCookie;
 				cp.Advise(new PrintingSink(), out nCookie);
 				Console.WriteLine("Advise: cookie " + nCookie);
 				edi.RequestAsyncLifeTimeInfo();
@@ -99,10 +101,6 @@ namespace FalconHost
 				Console.WriteLine("LocalIndividualAddress = " + (nAddress >> 12) + "." + ((nAddress >> 8) & 0x0F) + "." + (nAddress & 0xFF)
 					+ " (0x" + nAddress.ToString("X4") + ")");
 				Console.WriteLine("State = " + edi.State);
-
-				cp.Unadvise(nCookie);
-				edi.Close();
-				Console.WriteLine("Closed");
 				return 0;
 			}
 			catch (COMException ex)
@@ -114,6 +112,16 @@ namespace FalconHost
 			{
 				Console.Error.WriteLine(ex.GetType().Name + ": " + ex.Message);
 				return 1;
+			}
+			finally
+			{
+				if (nCookie != 0)
+					cp.Unadvise(nCookie);
+				if (bOpen)
+				{
+					edi.Close();
+					Console.WriteLine("Closed");
+				}
 			}
 		}
 	}
