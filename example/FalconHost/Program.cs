@@ -20,6 +20,8 @@ namespace FalconHost
 
 	public class Program
 	{
+		private const string Usage = "usage: FalconHost <tunneling|localdownload|routing> \"<open parameters>\" [--busmon] [--listen seconds] [hex cEMI frame ...]";
+
 		public static string ToHex(byte[] data, int length)
 		{
 			return BitConverter.ToString(data, 0, Math.Min(length, data.Length)).Replace("-", " ");
@@ -42,7 +44,7 @@ namespace FalconHost
 		{
 			if (args.Length < 2)
 			{
-				Console.Error.WriteLine("usage: FalconHost <tunneling|localdownload|routing> \"<open parameters>\" [--busmon] [--listen seconds] [hex cEMI frame ...]");
+				Console.Error.WriteLine(Usage);
 				return 2;
 			}
 
@@ -63,7 +65,13 @@ namespace FalconHost
 				if (args[i] == "--busmon")
 					eLayer = Layer.IL_SYSTEM;
 				else if (args[i] == "--listen")
-					nListenSeconds = int.Parse(args[++i]);
+				{
+					if (i + 1 >= args.Length || !int.TryParse(args[++i], out nListenSeconds))
+					{
+						Console.Error.WriteLine(Usage);
+						return 2;
+					}
+				}
 				else
 					lstFrames.Add(args[i]);
 			}

@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 
 using EIBA.Interop.Falcon;
 using Eiba.Interop.EibaLog;
@@ -74,7 +76,7 @@ namespace FalconEibnetEdi
 				{
 					log.LogInfo("  host name: \"" + ipAddrOrHostName + "\"");
 					IPHostEntry hostEntry = Dns.GetHostEntry(ipAddrOrHostName);
-					IPAddress ipAddr = hostEntry.AddressList[0];
+					IPAddress ipAddr = hostEntry.AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork);
 					log.LogInfo("  IP address: " + ipAddr);
 					return new CIpv4Hpai(ipAddr, port);
 				}

@@ -81,6 +81,7 @@ namespace FalconEibnetEdi
          _log.LogInfo("EibnetEdi::Open");
          try
          {
+            Connector = null;
             Connector = GetConnectorForParameters((string)Parameters);
             return Connector.Open(eLayer, Parameters);
          }
@@ -107,6 +108,7 @@ namespace FalconEibnetEdi
          _log.LogInfo("EibnetEdi::OpenRaw");
          try
          {
+            Connector = null;
             Connector = GetConnectorForParameters(((string)Parameters));
             return Connector.OpenRaw(eLayer, Parameters);
          }
@@ -227,6 +229,7 @@ namespace FalconEibnetEdi
          _log.LogInfo("EibnetEdi::OpenDriver");
          try
          {
+            Connector = null;
             Connector = GetConnectorForParameters((string)Parameters);
             Connector.OpenDriver(Parameters, ref eError);
          }

@@ -316,6 +316,7 @@ namespace FalconEibnetEdi
 					try
 					{
 						threadEndEvent.Reset();
+						_threadReconnect = new Thread(new ThreadStart(GwReconnect));
 						_threadReconnect.Start();
 					}
 					catch (Exception e)
@@ -634,6 +635,8 @@ namespace FalconEibnetEdi
 					if (closeConnection)
 					{
 						_log.LogInfo("(EstablishTunnelingConnection) Connection is purged (_conDevMgmt=null, nDriverOpenendCount=0, nOpenedCount=0)!");
+						if (_conDevMgmt != null)
+							_conDevMgmt.Disconnect();
 						_conDevMgmt = null;
 						_nDriverOpenedCount = 0;
 						_nOpenedCount = 0;
@@ -1321,7 +1324,9 @@ namespace FalconEibnetEdi
 			if (riid == typeof(ICustomcEmiMessageEvent).GUID)
 			{
 				// return COM interface to caller
-				ppCP = (IConnectionPoint)Marshal.GetObjectForIUnknown(Marshal.GetComInterfaceForObject(this, typeof(IConnectionPoint)));
+				IntPtr pCP = Marshal.GetComInterfaceForObject(this, typeof(IConnectionPoint));
+				ppCP = (IConnectionPoint)Marshal.GetObjectForIUnknown(pCP);
+				Marshal.Release(pCP);
 			}
 			else
 				throw new System.ArgumentException("unsupport IID for CP");
@@ -1580,6 +1585,7 @@ namespace FalconEibnetEdi
 						Marshal.StructureToPtr(lstDiagTelegrams[src], new System.IntPtr(fm.ToInt64() + i * fmSize), false);
 						src--;
 					}
+					lstDiagTelegrams.RemoveRange(lstDiagTelegrams.Count - n, n);
 				}
 			}
 			catch (Exception e)

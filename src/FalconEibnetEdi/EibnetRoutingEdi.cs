@@ -27,19 +27,19 @@ namespace FalconEibnetEdi
 		}
 
 		static private SortedList	lstOpenConnectors = new SortedList();
-		static private uint		refs = 0;
+		static private int		refs = 0;
 		private IEdiCustom2		Connector;
 		private StaticLog		_log = new StaticLog();
 
 		//---------------------------------------------------
 		public EibnetRoutingEdi()
 		{
-			refs++;
+			System.Threading.Interlocked.Increment(ref refs);
 		}
 		//---------------------------------------------------
 		~EibnetRoutingEdi()
 		{
-			refs--;
+			System.Threading.Interlocked.Decrement(ref refs);
 			if (refs==0)
 				Trace.WriteLine("All Eibnet Refs removed");
 			Connector = null;
@@ -65,6 +65,7 @@ namespace FalconEibnetEdi
 		{
              		try
 			{
+				Connector = null;
 				Connector = GetConnectorForParameters((string)Parameters);
 				return Connector.Open(eLayer,Parameters);
 			}
@@ -89,6 +90,7 @@ namespace FalconEibnetEdi
 		{
              		try
 			{
+                Connector = null;
                 Connector = GetConnectorForParameters((string)Parameters);
                 return Connector.OpenRaw(eLayer,Parameters);
 			}
@@ -125,6 +127,7 @@ namespace FalconEibnetEdi
 		{
 			try
 			{
+				Connector = null;
 				Connector = GetConnectorForParameters((string)Parameters);
 				Connector.OpenDriver(Parameters, ref eError);
 			}

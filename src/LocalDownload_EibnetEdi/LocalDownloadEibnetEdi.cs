@@ -26,16 +26,16 @@ namespace FalconEibnetEdi
         IEdiCustom2 Connector = null;
         StaticLog _log = new StaticLog();
 
-        static uint refs = 0;
+        static int refs = 0;
 
         public LocalDownloadEibnetEdi()
         {
-            LocalDownloadEibnetEdi.refs++;
+            System.Threading.Interlocked.Increment(ref LocalDownloadEibnetEdi.refs);
         }
 
         ~LocalDownloadEibnetEdi()
         {
-            LocalDownloadEibnetEdi.refs--;
+            System.Threading.Interlocked.Decrement(ref LocalDownloadEibnetEdi.refs);
             if (refs == 0)
             {
                 System.Diagnostics.Trace.WriteLine("All Eibnet Refs removed");
@@ -69,6 +69,7 @@ namespace FalconEibnetEdi
             _log.LogInfo("EibnetEdi::Open");
             try
             {
+                Connector = null;
                 Connector = GetConnectorForParameters((string)Parameters);
                 return Connector.Open(eLayer, Parameters);
             }
@@ -94,6 +95,7 @@ namespace FalconEibnetEdi
             _log.LogInfo("EibnetEdi::OpenRaw");
             try
             {
+                Connector = null;
                 Connector = GetConnectorForParameters((string)Parameters);
                 return Connector.OpenRaw(eLayer, Parameters);
             }
@@ -216,6 +218,7 @@ namespace FalconEibnetEdi
             _log.LogInfo("EibnetEdi::OpenDriver");
             try
             {
+                Connector = null;
                 Connector = GetConnectorForParameters((string)Parameters);
                 Connector.OpenDriver(Parameters, ref eError);
             }

@@ -91,6 +91,59 @@ namespace FalconEibnetEdi.Tests
 		}
 
 		[Fact]
+		public void AFailedOpenAfterCloseLeavesTheSharedConnectorToItsOtherUser()
+		{
+			EibnetEdi edi1 = new EibnetEdi();
+			EibnetEdi edi2 = new EibnetEdi();
+			DeviceOpenError eError = DeviceOpenError.EDISuccess;
+			edi1.Open(Layer.IL_DRIVER, DeviceFixture.Params);
+			try
+			{
+				foreach (Action badOpen in new Action[] { () => edi2.Open(Layer.IL_DRIVER, "Port='3671'"), () => edi2.OpenDriver("Port='3671'", ref eError) })
+				{
+					edi2.Open(Layer.IL_DRIVER, DeviceFixture.Params);
+					edi2.Close();
+					Assert.Throws<ArgumentException>(badOpen);
+				}
+				// the next EDI shares edi1's connector and tunnel
+				edi2.Open(Layer.IL_DRIVER, DeviceFixture.Params);
+				Assert.Equal(2, edi1.UsageCount);
+				Assert.Equal(1, _fixture.Device.ConnectionCount);
+				edi2.Close();
+			}
+			finally
+			{
+				edi1.Close();
+			}
+		}
+
+		[Fact]
+		public void ConnectorOpenedAgainAfterAFailedConnectDeliversFrames()
+		{
+			const string sParams = "IpAddr='127.0.0.1' Port='3675'";
+			EibnetTunnelingConnector connector = new EibnetTunnelingConnector();
+			Assert.Equal(EibnetTunnelingConnector.FALCON_E_NOCONNECTION, Host.HResult(() => connector.Open(Layer.IL_DRIVER, sParams)));
+			using (KnxDevice.Device device = new KnxDevice.Device(IPAddress.Loopback, 3675))
+			{
+				device.Log = null;
+				device.Start();
+				connector.Open(Layer.IL_DRIVER, sParams);
+				CTunnelingConnection other = Host.Tunnel(3675);
+				try
+				{
+					Sink sink = Host.Advise(connector);
+					Host.Send(other, GroupWrite);
+					sink.WaitFor(s => s.Frames.Count == 1);
+				}
+				finally
+				{
+					other.Disconnect();
+					connector.Close();
+				}
+			}
+		}
+
+		[Fact]
 		public void OpenErrors()
 		{
 			EibnetEdi edi = new EibnetEdi();
@@ -294,14 +347,18 @@ namespace FalconEibnetEdi.Tests
 				Assert.Equal(0, msgs[0].vbReceived);
 				Assert.Equal(0x2E, msgs[1].msg.cData[0]);
 				Assert.Equal(-1, msgs[1].vbReceived);
-				Assert.Equal(0x2E, Host.GetMessages(edi, 1)[0].msg.cData[0]);
+				// handed out: removed from the queue
+				Assert.Empty(Host.GetMessages(edi, 1));
 
-				edi.ClearMessages();
 				edi.BufferSize = 3;
 				((IEdicEmi)edi).Write(Host.Message(GroupWrite));
 				((IEdicEmi)edi).Write(Host.Message(GroupWrite));
 				Thread.Sleep(200);
-				Assert.Equal(3, Host.GetMessages(edi, 10).Length);
+				// of the 4 frames the 3 newest are kept; the 2 newest are handed out, the first .con stays
+				Assert.Equal(2, Host.GetMessages(edi, 2).Length);
+				Assert.Equal(0x2E, Host.GetMessages(edi, 10).Single().msg.cData[0]);
+				((IEdicEmi)edi).Write(Host.Message(GroupWrite));
+				Thread.Sleep(200);
 				edi.ClearMessages();
 				Assert.Empty(Host.GetMessages(edi, 10));
 			}
@@ -366,6 +423,8 @@ namespace FalconEibnetEdi.Tests
 			Assert.False(bNat);
 			Assert.Equal(0, nTestMode);
 			Assert.Equal("", CommonEibnetConnector.GetNicFromConnectionString("IpAddr='127.0.0.1' Port='3671'"));
+			// a host name that resolves to ::1 first, then 127.0.0.1 (the test command mounts hosts on /etc/hosts)
+			Assert.Equal("127.0.0.1:3671", CommonEibnetConnector.CheckOpenParams("IpAddr='dualhost' Port='3671'", ref bNat, ref nTestMode).ToString());
 			Assert.Throws<ArgumentException>(() => CommonEibnetConnector.CheckOpenParams("IpAddr='127.0.0.1'", ref bNat, ref nTestMode));
 			Assert.Throws<ArgumentException>(() => CommonEibnetConnector.CheckOpenParams("IpAddr='127.0.0.1 Port='3671", ref bNat, ref nTestMode));
 		}

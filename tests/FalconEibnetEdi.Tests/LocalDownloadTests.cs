@@ -98,6 +98,8 @@ namespace FalconEibnetEdi.Tests
 				Sink sink = Host.Advise(edi);
 				Assert.Equal(DeviceWriteError.EDISuccess, Write(edi, "41 00 b0 60 00 00 11 00 01 03 00"));
 				Assert.Equal(new[] { "41 00 b0 60 00 00 11 00 01 03 00", "8e 00 b0 60 00 00 11 00 01 03 00" }, Got(sink, 2));
+				Assert.Equal(2, Host.GetMessages(edi, 10).Length);
+				Assert.Empty(Host.GetMessages(edi, 10));
 
 				// an M_PropRead.req of the host's own goes to the device; its M_PropRead.con comes back to the sink
 				Write(edi, "fc 00 00 01 38 10 01");

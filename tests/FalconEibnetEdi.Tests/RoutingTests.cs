@@ -90,6 +90,7 @@ namespace FalconEibnetEdi.Tests
 			EibnetRoutingEdi edi = new EibnetRoutingEdi();
 			DeviceOpenError eError = DeviceOpenError.EDISuccess;
 			edi.OpenDriver(Params, ref eError);
+			edi.RequestAsyncLifeTimeInfo();
 			int nAddress = edi.LocalIndividualAddress;
 			ConnectionState eState = edi.State;
 			edi.CloseDriver();
@@ -229,6 +230,8 @@ namespace FalconEibnetEdi.Tests
 				Assert.Equal(0, msgs[0].vbReceived);
 				Assert.Equal(0x2E, msgs[1].msg.cData[0]);
 				Assert.Equal(-1, msgs[1].vbReceived);
+				Assert.Empty(Host.GetMessages(edi, 10));
+				Write(edi, GroupWrite);
 				edi.ClearMessages();
 				Assert.Empty(Host.GetMessages(edi, 10));
 			}

@@ -68,8 +68,12 @@ namespace FalconEibnetEdi
                     {
                         try
                         {
-                            _log = new EibaLog();
-                            _log.Initialize(0, "FalconEibnetEdi");
+                            if (_log == null)
+                            {
+                                ILog log = new EibaLog();
+                                log.Initialize(0, "FalconEibnetEdi");
+                                _log = log;
+                            }
                         }
                         catch (Exception)
                         {

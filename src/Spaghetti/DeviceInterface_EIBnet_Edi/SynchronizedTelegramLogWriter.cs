@@ -41,7 +41,13 @@ namespace FalconEibnetEdi
 		public void Append(string text)
 		{
 			try {
-				if (this._mutex.WaitOne(1000, true)) {
+				bool bOwned;
+				try {
+					bOwned = this._mutex.WaitOne(1000, true);
+				} catch (AbandonedMutexException) {
+					bOwned = true; // the mutex is ours, its last owner ended without releasing it
+				}
+				if (bOwned) {
 					System.IO.StreamWriter stream = null;
 
 					try {

@@ -352,6 +352,7 @@ namespace FalconEibnetEdi
 							try
 							{
 								threadEndEvent.Reset();
+								_threadReconnect = new Thread(new ThreadStart(this.GwReconnect));
 								_threadReconnect.Start();
 							}
 							catch (Exception ex)
@@ -771,6 +772,7 @@ namespace FalconEibnetEdi
 							_gatewayCon.Log.OnInfoLog -= new KnxLogHelper.InfoLogHandler(this.Log_OnInfoLog);
 							_gatewayCon.Log.OnErrorLog -= new KnxLogHelper.ErrorLogHandler(this.Log_OnErrorLog);
 							_gatewayCon.OnHeartbeat -= new CEibnetIpConnection.HeartbeatHandler(this.OnGwHeartbeat);
+							_gatewayCon = null;
 
 							_log.LogError(ex);
 							uint hResult = FALCON_E_NOCONNECTION; // default
@@ -1635,7 +1637,9 @@ namespace FalconEibnetEdi
 			{
 				//c# specific: method GetObjectForIUnknown returns the class exposing
 				//the given interface
-				ppCP = (System.Runtime.InteropServices.ComTypes.IConnectionPoint) Marshal.GetObjectForIUnknown(Marshal.GetComInterfaceForObject(this, typeof(System.Runtime.InteropServices.ComTypes.IConnectionPoint)));
+				IntPtr pCP = Marshal.GetComInterfaceForObject(this, typeof(System.Runtime.InteropServices.ComTypes.IConnectionPoint));
+				ppCP = (System.Runtime.InteropServices.ComTypes.IConnectionPoint) Marshal.GetObjectForIUnknown(pCP);
+				Marshal.Release(pCP);
 			}
 			else
 			{//other events not referenced thus exception
@@ -1979,6 +1983,7 @@ namespace FalconEibnetEdi
 						Marshal.StructureToPtr((EdiDiagnosticcEmiTelegram)lstDiagTelegrams[lastIndex], new IntPtr(psatMsgs.ToInt64() + (i*iMemSize)), false);
 						lastIndex--;
 					}
+					lstDiagTelegrams.RemoveRange(lstDiagTelegrams.Count - messages, messages);
 				}
 			}
 			catch(System.Exception ex)

@@ -381,7 +381,7 @@ namespace FalconEibnetEdi
 					if (bDisconnect)
 					{
 						_log.LogInfo("Connection is purged (_gateway=null, nDriverOpenendCount=0)!");
-						_routingCon.OnRoutingInd -= new CRoutingConnection.cEmiDataHandler(this.OnRoutingIndication);
+						if (_routingCon != null) _routingCon.OnRoutingInd -= new CRoutingConnection.cEmiDataHandler(this.OnRoutingIndication);
 
 						_routingCon = null;
 						_nOpenedCount = 0;
@@ -478,6 +478,7 @@ namespace FalconEibnetEdi
 				if (xmlEntryFalcon == null)
 				{
 					CreateDefaultFile(ref xmlDocument);
+					xmlEntryFalcon = xmlDocument.SelectSingleNode("configuration/userSettings");
 				}
 			}
 			catch (FileNotFoundException)
@@ -508,7 +509,7 @@ namespace FalconEibnetEdi
 				if (xmlEntryFalcon != null)
 				{
 					XmlNodeList xmlEntryList = xmlEntryFalcon.SelectNodes("entry");
-					if (xmlEntryList == null)
+					if (xmlEntryFalcon.SelectSingleNode("entry[@name='falcon']") == null)
 					{
 						xmlEntry = xmlDocument.CreateElement("entry");
 						xmlEntry.SetAttribute("name", "falcon");
@@ -875,7 +876,7 @@ namespace FalconEibnetEdi
 
 		public void RequestAsyncLifeTimeInfo()
 		{
-			SendLifeTimeInfo(_routingCon.Enabled);
+			SendLifeTimeInfo(_routingCon != null && _routingCon.Enabled);
 		}
 
 		public EIBA.Interop.Falcon.CommunicationFlags CheckCommunication(object Parameters)
@@ -1136,7 +1137,9 @@ namespace FalconEibnetEdi
 			//this is done by checking against IID_CPSink
 			if (riid == typeof(EIBA.Interop.Falcon.ICustomcEmiMessageEvent).GUID)
 			{
-				ppCP = (IConnectionPoint) Marshal.GetObjectForIUnknown(Marshal.GetComInterfaceForObject(this, typeof (IConnectionPoint)));
+				IntPtr pCP = Marshal.GetComInterfaceForObject(this, typeof (IConnectionPoint));
+				ppCP = (IConnectionPoint) Marshal.GetObjectForIUnknown(pCP);
+				Marshal.Release(pCP);
 			}
 			else
 			{
@@ -1321,6 +1324,7 @@ namespace FalconEibnetEdi
 						Marshal.StructureToPtr((EIBA.Interop.Falcon.EdiDiagnosticcEmiTelegram) lstDiagTelegrams[i1], new IntPtr(memBlock.ToInt64() + i2 * tSize), false);
 						--i1;
 					}
+					lstDiagTelegrams.RemoveRange(lstDiagTelegrams.Count - nMessages, nMessages);
 				}
             }
 			catch (Exception exception)
