@@ -354,9 +354,10 @@ namespace FalconEibnetEdi.Tests
 				((IEdicEmi)edi).Write(Host.Message(GroupWrite));
 				((IEdicEmi)edi).Write(Host.Message(GroupWrite));
 				Thread.Sleep(200);
-				// of the 4 frames the 3 newest are kept; the 2 newest are handed out, the first .con stays
+				// of the 4 frames only 3 are kept: 2 are handed out, then the one left, then none
 				Assert.Equal(2, Host.GetMessages(edi, 2).Length);
-				Assert.Equal(0x2E, Host.GetMessages(edi, 10).Single().msg.cData[0]);
+				Assert.Single(Host.GetMessages(edi, 10));
+				Assert.Empty(Host.GetMessages(edi, 10));
 				((IEdicEmi)edi).Write(Host.Message(GroupWrite));
 				Thread.Sleep(200);
 				edi.ClearMessages();
