@@ -154,21 +154,21 @@ namespace FalconEibnetEdi
 		{
 			string sStart = "NIC='";
 			//find opening tag
-			int ipAddrStartIndex = sConnectionString.IndexOf(sStart);
+			int nicStartIndex = sConnectionString.IndexOf(sStart);
 
-			if (ipAddrStartIndex != -1)
+			if (nicStartIndex != -1)
 			{
 				//move index behind tag
-				ipAddrStartIndex += sStart.Length;
+				nicStartIndex += sStart.Length;
 
 				//find closing tag
-				int ipAddrEndIndex = sConnectionString.IndexOf('\'', ipAddrStartIndex);
+				int nicEndIndex = sConnectionString.IndexOf('\'', nicStartIndex);
 
 				//check closing tag
-				if (ipAddrEndIndex != -1)
+				if (nicEndIndex != -1)
 				{
 					//extract NIC substring
-					return sConnectionString.Substring(ipAddrStartIndex, ipAddrEndIndex - ipAddrStartIndex);
+					return sConnectionString.Substring(nicStartIndex, nicEndIndex - nicStartIndex);
 				}
 			}
 			return "";

@@ -266,19 +266,19 @@ namespace FalconEibnetEdi
 
       private static EIBA.Interop.Falcon.IEdiCustom2 GetConnectorForParameters(String Parameters)
       {
-         bool isIP = false; int port = 0;
-         Knx.EibnetIp.Types.CIpv4Hpai ausIP =
-              CommonEibnetConnector.CheckOpenParams(Parameters, ref isIP, ref port);
+         bool natMode = false; int testMode = 0;
+         Knx.EibnetIp.Types.CIpv4Hpai ipAndPort =
+              CommonEibnetConnector.CheckOpenParams(Parameters, ref natMode, ref testMode);
 
          EIBA.Interop.Falcon.IEdiCustom2 connector = null;
          EibnetEdi.RefCountedConnector rc = null;
          lock (lstOpenConnectors)
          {
-            rc = (EibnetEdi.RefCountedConnector)lstOpenConnectors[ausIP];
+            rc = (EibnetEdi.RefCountedConnector)lstOpenConnectors[ipAndPort];
             if (rc == null)
             {
                connector = new EibnetTunnelingConnector();
-               lstOpenConnectors.Add(ausIP, new RefCountedConnector(connector));
+               lstOpenConnectors.Add(ipAndPort, new RefCountedConnector(connector));
             }
             else
             {

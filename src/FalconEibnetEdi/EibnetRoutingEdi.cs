@@ -163,9 +163,9 @@ namespace FalconEibnetEdi
 
         static private IEdiCustom2 GetConnectorForParameters(string Parameters)
         {
-            bool            DiscCon = false;
-            int             iShortTimeout = 0;
-            CIpv4Hpai       hpai = CommonEibnetConnector.CheckOpenParams(Parameters, ref DiscCon, ref iShortTimeout);
+            bool            natMode = false;
+            int             testMode = 0;
+            CIpv4Hpai       hpai = CommonEibnetConnector.CheckOpenParams(Parameters, ref natMode, ref testMode);
             IEdiCustom2     Connector = null;
             RefCountedConnector        refCountedConnector = null;
 
