@@ -169,9 +169,7 @@ namespace FalconEibnetEdi
 				{
 					while (lstTelegramsToEvent.Count > 0)
 					{
-						FalconMessage2 msgFalcon;
-
-						msgFalcon = (FalconMessage2)lstTelegramsToEvent[0];
+						FalconMessage2 msgFalcon = (FalconMessage2)lstTelegramsToEvent[0];
 						lstTelegramsToEvent.RemoveAt(0);
 
 						NewMessageDelegate d = _newMessageHandler;
@@ -822,7 +820,7 @@ namespace FalconEibnetEdi
 				{
 					_log.LogError(ex);
 
-					bool bRaise = false;
+					bool bPurgeConnection = false;
 
 					uint hResultError = EibnetTunnelingConnector.FALCON_E_NOCONNECTION;
 					if(ex.GetType() == typeof(System.Runtime.InteropServices.COMException))
@@ -832,15 +830,15 @@ namespace FalconEibnetEdi
 
 						// -> do not erase the current connectioninformation, because is needed to get the ConnectionInfo
 						if((hResultError == FALCON_E_OPEN_IN_DIFFERENT_LAYER) || (hResultError == FALCON_E_NOCONNECTION))
-							bRaise = false;
+							bPurgeConnection = false;
 						else
-							bRaise = true;
+							bPurgeConnection = true;
 					}
 					else
 					{
-						bRaise = true;
+						bPurgeConnection = true;
 					}
-					if(bRaise)
+					if(bPurgeConnection)
 					{
 						// make sure that next OPEN() calls will start from a defined state
 						_log.LogInfo("(EstablishTunnelingConnection) Connection is purged (_gateway=null, nDriverOpenendCount=0, nOpenedCount=0)!");
@@ -954,7 +952,7 @@ namespace FalconEibnetEdi
 
 								if(bDisconnectOk == false)
 								{
-									_lastDisconnectFailedOpenParams = (string)this.OpenParameters;
+									_lastDisconnectFailedOpenParams = _sOpenParameters;
 									_lastDisconnectFailedLocalEndpoint = _gatewayCon.SavedLocalConfigEP;
 									_lastDisconnectFailedConnectionId = _gatewayCon.SavedCommunicationChannelId;
 								}
@@ -1242,16 +1240,16 @@ namespace FalconEibnetEdi
 			DateTime currentTime = DateTime.Now;
 
 			string sFormat = "{0}-{1}-{2} {3}:{4}:{5}.{6}\t";
-			string sTimestamp = string.Format(sFormat, currentTime.Year.ToString("d4"), currentTime.Month.ToString("d2"), currentTime.Day.ToString("d2"), currentTime.Hour.ToString("d2"), currentTime.Minute.ToString("d2"), currentTime.Second.ToString("d2"), currentTime.Millisecond.ToString("d3"));
+			string sLogLine = string.Format(sFormat, currentTime.Year.ToString("d4"), currentTime.Month.ToString("d2"), currentTime.Day.ToString("d2"), currentTime.Hour.ToString("d2"), currentTime.Minute.ToString("d2"), currentTime.Second.ToString("d2"), currentTime.Millisecond.ToString("d3"));
 
 			byte[] data = msgFalcon.rMessage.cData;
 			int len = msgFalcon.rMessage.wLength;
 			for(int i = 0; i < len; i++)
 			{
-				sTimestamp += "0x" + data[i].ToString("X2") + " ";
+				sLogLine += "0x" + data[i].ToString("X2") + " ";
 			}
 
-			return sTimestamp;
+			return sLogLine;
 		}
 
 		#endregion
@@ -1350,9 +1348,9 @@ namespace FalconEibnetEdi
 				if(conGateway != null)
 				{
 					_log.LogInfo("EibnetTunnelingConnector::CheckCommunication: found connection with state = " 
-						+ ((CEibnetIpConnection)conGateway).State.ToString());
+						+ conGateway.State.ToString());
 
-					CEibnetIpConnection.ConnectionState state = ((CEibnetIpConnection)conGateway).State;
+					CEibnetIpConnection.ConnectionState state = conGateway.State;
 
 					// existing gateway 
 					if(state != CEibnetIpConnection.ConnectionState.Closed
@@ -1371,8 +1369,8 @@ namespace FalconEibnetEdi
 						if(state == CEibnetIpConnection.ConnectionState.Closed)
 						{
 							// simulate an Open() call here to check connection
-							((CEibnetIpConnection)conGateway).Connect();
-							((CEibnetIpConnection)conGateway).Disconnect();
+							conGateway.Connect();
+							conGateway.Disconnect();
 
 							_log.LogInfo("EibnetTunnelingConnector::CheckCommunication: Communication OK");
 							return EIBA.Interop.Falcon.CommunicationFlags.Normal;
@@ -1380,7 +1378,7 @@ namespace FalconEibnetEdi
 
 						else
 						{
-							if(((CEibnetIpConnection)conGateway).CheckCommunication())
+							if(conGateway.CheckCommunication())
 							{
 								_log.LogInfo("EibnetTunnelingConnector::CheckCommunication: Communication OK");
 								return EIBA.Interop.Falcon.CommunicationFlags.Normal;
@@ -1500,7 +1498,7 @@ namespace FalconEibnetEdi
 
 				if(conGateway != null)
 				{
-					communicationId = ((CEibnetIpConnection)conGateway).CommunicationChannelId;
+					communicationId = conGateway.CommunicationChannelId;
 				}
 			}
 			catch(EibnetIpConnectException ex)
@@ -2425,7 +2423,7 @@ namespace FalconEibnetEdi
 						if(this._bRawMode == false)
 							SendMessageToClient(msgFalcon, false);
 
-						((CEibnetIpConnection)this._gatewayCon).Write(cemidata);
+						this._gatewayCon.Write(cemidata);
 
 						if(this._bRawMode != true)
 						{
@@ -2482,13 +2480,13 @@ namespace FalconEibnetEdi
 				// memoize response of PID_IA
 				ushort[] addIAs = EibnetTunnelingConnector.ReadAdditionalIAs(conDevMgmt);
 
-				uint curNumber = 0;
+				uint curIAOccurrences = 0;
 				int curAddIANr = -1;
 				for(int i = 0; i < addIAs.Length; i++)
 				{
 					if(addIAs[i] == curIA)
 					{
-						curNumber++;
+						curIAOccurrences++;
 						if(curAddIANr < 0)
 							curAddIANr = i;
 					}
@@ -2551,12 +2549,12 @@ namespace FalconEibnetEdi
 								= new NetworkParameterData();
 							param.nDataLen = 1;
 							param.rgData = new byte[255];
-							param.rgData[0] = (byte)0; // all medias
+							param.rgData[0] = 0; // all medias
 
 							IntPtr pParam = IntPtr.Zero;
 							int l = 0;
 							nwm.ReadNetworkParameter(
-								(int)0, (int)3000, 
+								0, 3000, 
 								eEmiMessageCode.e_tl_read_req, 
 								(int)eglobal.par_MEDIUM_ALL, 
 								param, 
@@ -2566,15 +2564,15 @@ namespace FalconEibnetEdi
 							// convert pointer to object
 							EIBA.Interop.Falcon.NetworkParameterData[] returnParam 
 								= new EIBA.Interop.Falcon.NetworkParameterData[l];
-							int cnt = 0;
+							int offset = 0;
 							for(int i = 0; i < l; i++)
 							{
-								IntPtr pData = new IntPtr(pParam.ToInt64() + cnt);
+								IntPtr pData = new IntPtr(pParam.ToInt64() + offset);
 								returnParam[i] 
 									= (EIBA.Interop.Falcon.NetworkParameterData)Marshal.PtrToStructure(pData, 
 									typeof(EIBA.Interop.Falcon.NetworkParameterData));
 
-								cnt+=Marshal.SizeOf(typeof(EIBA.Interop.Falcon.NetworkParameterData));
+								offset+=Marshal.SizeOf(typeof(EIBA.Interop.Falcon.NetworkParameterData));
 							}
 
 							if(pParam.ToInt64() != 0)
@@ -2595,7 +2593,7 @@ namespace FalconEibnetEdi
 					}
 				}
 
-				if(curNumber >= 1)
+				if(curIAOccurrences >= 1)
 				{ //look if the current IA is stored as addIAs and replace it with the new one
 					conDevMgmt.WriteProperty(PidAdditionalIndividualAddresses, 
 						1, 
