@@ -31,47 +31,47 @@ namespace FalconEibnetEdi
 		/// <summary>
 		/// Cannot open the EDI in two different modes (e.g. driver mode first and then protocol mode).
 		/// </summary>
-		public const UInt32 FALCON_E_OPEN_IN_DIFFERENT_LAYER = 3221498433;
+		public const UInt32 FALCON_E_OPEN_IN_DIFFERENT_LAYER = 0xC0042A41;
 		/// <summary>
 		/// No connection to device
 		/// </summary>
-		public const UInt32 FALCON_E_NOCONNECTION = 3221498384;
+		public const UInt32 FALCON_E_NOCONNECTION = 0xC0042A10;
 		/// <summary>
 		/// Host not found - no KNXnet/IP gateway
 		/// </summary>
-		public const UInt32 FALCON_E_HOST_NOT_FOUND = 3221498444;
+		public const UInt32 FALCON_E_HOST_NOT_FOUND = 0xC0042A4C;
 		/// <summary>
 		/// KNXnet/IP does not support BusMonMode! Use EDI for TP1 or PL110 for BusMonMode!
 		/// </summary>
-		public const UInt32 FALCON_E_BUSMONMODE_NOT_SUPPORTED_BY_EDI = 3221498443;
+		public const UInt32 FALCON_E_BUSMONMODE_NOT_SUPPORTED_BY_EDI = 0xC0042A4B;
 		/// <summary>
 		/// Open parameters are invalid or not specified
 		/// </summary>
-		public const UInt32 FALCON_E_INVALIDOPENPARAMS = 3221498408;
+		public const UInt32 FALCON_E_INVALIDOPENPARAMS = 0xC0042A28;
 		/// <summary>
 		/// Gateway can't handle any new connection, maximum is reached.
 		/// </summary>
-		public const UInt32 FALCON_E_MAX_CONNECTIONS_REACHED = 3221498447;
+		public const UInt32 FALCON_E_MAX_CONNECTIONS_REACHED = 0xC0042A4F;
 		/// <summary>
 		/// Requested layer not supported by EDI
 		/// </summary>
-		public const UInt32 FALCON_E_REQUESTEDLAYER_NOT_SUPPORTED_BY_EDI = 3221498448;
+		public const UInt32 FALCON_E_REQUESTEDLAYER_NOT_SUPPORTED_BY_EDI = 0xC0042A50;
 		/// <summary>
 		/// Error while connecting.
 		/// </summary>
-		public const UInt32 FALCON_E_CONNECT = 3221498430;
+		public const UInt32 FALCON_E_CONNECT = 0xC0042A3E;
 		/// <summary>
 		/// EibnetLocalTl could not change IA as the device has already the new IA.
 		/// </summary>
-		public const UInt32 FALCON_E_DEVICE_HAS_SAME_IA = 3221498450;
+		public const UInt32 FALCON_E_DEVICE_HAS_SAME_IA = 0xC0042A52;
 		/// <summary>
 		/// EibnetLocalTl could not change IA as the device has not the expected current IA.
 		/// </summary>
-		public const UInt32 FALCON_E_DEVICE_CURRENT_IA_NOT_FOUND = 3221498451;
+		public const UInt32 FALCON_E_DEVICE_CURRENT_IA_NOT_FOUND = 0xC0042A53;
 		/// <summary>
 		/// EibnetLocalTl could not set IA as the IA is already in use in the gateway.
 		/// </summary>
-		public const UInt32 FALCON_E_ADDRESSUSED = 3221498374;
+		public const UInt32 FALCON_E_ADDRESSUSED = 0xC0042A06;
 
 		private const int nDefaultDiagQueueSize = 50;
 
@@ -110,7 +110,7 @@ namespace FalconEibnetEdi
 		private int _nDriverOpenedCount;
 		private String _sOpenParameters;
 		private int _lLocalIndividualAddress;
-		private EibnetLocalDownloadConnector.NewMessageDelegate _newMessageHandlers;
+		private NewMessageDelegate _newMessageHandlers;
 		private Thread threadClientSink;
 		private Thread _threadReconnect;
 		private AutoResetEvent _evConfirm = new AutoResetEvent(false);
@@ -198,7 +198,7 @@ namespace FalconEibnetEdi
 						FalconMessage2 msg = (FalconMessage2) lstTelegramsToEvent[0];
 						lstTelegramsToEvent.RemoveAt(0);
 
-						EibnetLocalDownloadConnector.NewMessageDelegate copy = _newMessageHandlers; 
+						NewMessageDelegate copy = _newMessageHandlers; 
 						if (copy != null) 
 						{
 						    EibService svc = (EibService)msg.rMessage.cData[0];
@@ -270,12 +270,12 @@ namespace FalconEibnetEdi
 
 		private void CheckIfConfirm(cEmiTelegram cemiTel)
 		{
-			cEmiTelegram copiedTelegram = _cemiTelSent;
-			if (copiedTelegram == null)
+			cEmiTelegram sentTelegram = _cemiTelSent;
+			if (sentTelegram == null)
 				return;
-			cEmiTelegram.cEmiService svc1 = cemiTel.Service;
-			cEmiTelegram.cEmiService svc2 = copiedTelegram.Service;
-			if (svc1 == cEmiTelegram.cEmiService.TDataConnectedCon && svc2 == cEmiTelegram.cEmiService.TDataConnectedReq && svc1 == cEmiTelegram.cEmiService.TDataConnectedCon)
+			cEmiTelegram.cEmiService receivedService = cemiTel.Service;
+			cEmiTelegram.cEmiService sentService = sentTelegram.Service;
+			if (receivedService == cEmiTelegram.cEmiService.TDataConnectedCon && sentService == cEmiTelegram.cEmiService.TDataConnectedReq)
 			{
 				_cemiTelSent = null;
 				_evConfirm.Set();
@@ -430,10 +430,9 @@ namespace FalconEibnetEdi
 		{
 			try
 			{
-				DateTime fileTime = DateTime.Now;
-				long hFT = fileTime.ToFileTime();
-				msgFalcon.rTime.dwHighDateTime = (uint)(hFT >> 32);
-				msgFalcon.rTime.dwLowDateTime = (uint)hFT;
+				long fileTime = DateTime.Now.ToFileTime();
+				msgFalcon.rTime.dwHighDateTime = (uint)(fileTime >> 32);
+				msgFalcon.rTime.dwLowDateTime = (uint)fileTime;
 				if (_log.InfoLogOn)
 					WriteTelegramToInfoLog(msgFalcon);
 				lstTelegramsToEvent.Add(msgFalcon);
@@ -518,8 +517,7 @@ namespace FalconEibnetEdi
 						if (bOnlyDriverOpen)
 							return;
 
-						bool bIsOpen = CheckEstablishedCommunicationState();
-						if (!bIsOpen)
+						if (!CheckEstablishedCommunicationState())
 						{
 							_log.LogError("(EstablishTunnelingConnection) The connection exists, but the connected state check failed!");
 							_log.LogInfo("(EstablishTunnelingConnection) Sending lifetime info false");
@@ -597,8 +595,7 @@ namespace FalconEibnetEdi
 					_nDriverOpenedCount++;
 					if (bOnlyDriverOpen)
 						return;
-					bool bIsOpen2 = CheckEstablishedCommunicationState();
-					if (!bIsOpen2)
+					if (!CheckEstablishedCommunicationState())
 					{
 						_log.LogError("(EstablishTunnelingConnection) 2:The connection exists, but the connected state check failed!");
 						_log.LogInfo("(EstablishTunnelingConnection) 2:Sending lifetime info false");
@@ -800,7 +797,7 @@ namespace FalconEibnetEdi
 				_sOpenParameters = (String)Parameters;
 				_log.LogInfo("EibnetLocalTL::Open() for layer=" + eLayer.ToString() + " and parameters=" + _sOpenParameters);
 				bool bNAT = false;
-				int InactivityTimeout = 0;
+				int testMode = 0;
 
 				if (eLayer != Layer.LayerLocalTl)
 				{
@@ -809,7 +806,7 @@ namespace FalconEibnetEdi
 					throw new System.NotSupportedException("VariantWrite not supported by Eibnet EDI!");
 				}
 
-				CIpv4Hpai hpai = CommonEibnetConnector.CheckOpenParams((String)Parameters, ref bNAT, ref InactivityTimeout);
+				CIpv4Hpai hpai = CommonEibnetConnector.CheckOpenParams((String)Parameters, ref bNAT, ref testMode);
 
 				// try and remove the connection stub left by a previous edidisconnect failure
 				if (_lastDisconnectFailedOpenParams != null && _lastDisconnectFailedOpenParams == _sOpenParameters)
@@ -817,7 +814,7 @@ namespace FalconEibnetEdi
 
 			    EstablishLocalTlConnection(hpai, bNAT);
 
-				return 0; // DeviceOpenError.DevErrorNoError;
+				return DeviceOpenError.DevErrorNoError;
 			}
 			catch (Exception e)
 			{
@@ -865,8 +862,8 @@ namespace FalconEibnetEdi
 				_sOpenParameters = (String)Parameters;
 				_log.LogInfo("EibnetTunnelingConnector::OpenDriver() with parameters=" + _sOpenParameters);
 				bool bNAT = false;
-				int InactivityTimeout = 0;
-				CIpv4Hpai hpai = CommonEibnetConnector.CheckOpenParams(_sOpenParameters, ref bNAT, ref InactivityTimeout);
+				int testMode = 0;
+				CIpv4Hpai hpai = CommonEibnetConnector.CheckOpenParams(_sOpenParameters, ref bNAT, ref testMode);
 				EstablishLocalTlConnection(hpai, bNAT);
 				eError = DeviceOpenError.DevErrorNoError;
 			}
@@ -968,7 +965,7 @@ namespace FalconEibnetEdi
 				now.Day.ToString("d2"), now.Hour.ToString("d2"), now.Minute.ToString("d2"), now.Second.ToString("d2"),
 				now.Millisecond.ToString("d3"));
 
-			byte[] msg = (byte[]) msgFalcon.rMessage.cData;
+			byte[] msg = msgFalcon.rMessage.cData;
 			int msgLength = msgFalcon.rMessage.wLength;
 			for (int i = 0; i < msgLength; i++)
 				rval += "0x" + msg[i].ToString("X2") + " ";
@@ -1045,14 +1042,13 @@ namespace FalconEibnetEdi
 				if (localConnection != null)
 				{
 					_log.LogInfo("EibnetTunnelingConnector::CheckCommunication: found connection with state = " + localConnection.State.ToString());
-					CEibnetIpConnection.ConnectionState i;
-					i = localConnection.State;
-					if (i == CEibnetIpConnection.ConnectionState.Connected)
+					CEibnetIpConnection.ConnectionState state = localConnection.State;
+					if (state == CEibnetIpConnection.ConnectionState.Connected)
 					{
 						// communication ok
 						return CommunicationFlags.NoError;
 					}
-					else if (i != CEibnetIpConnection.ConnectionState.ConDisconnected && i != CEibnetIpConnection.ConnectionState.ConDisconnecting && i != CEibnetIpConnection.ConnectionState.ConBroken)
+					else if (state != CEibnetIpConnection.ConnectionState.ConDisconnected && state != CEibnetIpConnection.ConnectionState.ConDisconnecting && state != CEibnetIpConnection.ConnectionState.ConBroken)
 					{
 						return CommunicationFlags.NoDevice;
 					}
@@ -1061,7 +1057,7 @@ namespace FalconEibnetEdi
 						// we are closed, take action
 						try
 						{
-							if (i == CEibnetIpConnection.ConnectionState.ConDisconnected)
+							if (state == CEibnetIpConnection.ConnectionState.ConDisconnected)
 							{
 								// reconnect since state issue is inconsistent
 								// we need to report: error device not found, error with open params
@@ -1097,8 +1093,8 @@ namespace FalconEibnetEdi
 					_log.LogInfo("EibnetTunnelingConnector::CheckCommunication: no connection found, create temp connection");
 					// No connection exists yet -> check communication in a temporary connection
 					bool useNatMode = false;
-					int iInactivityTimeout = 0;
-					CIpv4Hpai hpai = CommonEibnetConnector.CheckOpenParams((String)Parameters, ref useNatMode, ref iInactivityTimeout);
+					int testMode = 0;
+					CIpv4Hpai hpai = CommonEibnetConnector.CheckOpenParams((String)Parameters, ref useNatMode, ref testMode);
 					DeviceInfo info = new DeviceInfo("", hpai, IPAddress.Loopback);
 					localConnection = new CDeviceManagementConnection(hpai, useNatMode);
 					try
@@ -1144,8 +1140,8 @@ namespace FalconEibnetEdi
 			{
 				// we need to "restore" the complete connection object to send a connection state request.
 				bool useNatMode = false;
-				int iInactivityTimeout = 0;
-				CIpv4Hpai hpai = CommonEibnetConnector.CheckOpenParams((String)Parameters, ref useNatMode, ref iInactivityTimeout);
+				int testMode = 0;
+				CIpv4Hpai hpai = CommonEibnetConnector.CheckOpenParams((String)Parameters, ref useNatMode, ref testMode);
 				DeviceInfo info = new DeviceInfo("", hpai, IPAddress.Loopback);
 				CDeviceManagementConnection localConnection = new CDeviceManagementConnection(hpai, useNatMode);
 				byte connectionId = (byte)communicationId;
@@ -1183,7 +1179,6 @@ namespace FalconEibnetEdi
 			CDeviceManagementConnection localConnection = null;
 			try
 			{
-				localConnection = null;
 				lock (this)
 				{
 					localConnection = _conDevMgmt;
@@ -1213,13 +1208,12 @@ namespace FalconEibnetEdi
 
 		private static uint GetHResultForConnectionErrorCode(byte connectStatus)
 		{
-			byte s = connectStatus;
-			switch (s)
+			switch (connectStatus)
 			{
-				case 0x24: // no more connections
+				case (byte)eConnectError.e_connection_limit_exceeded: // no more connections
 					return FALCON_E_MAX_CONNECTIONS_REACHED;
-				case 0x22: // connection type not supported
-				case 0x23: // connection option not supported
+				case (byte)eConnectError.e_connection_type_not_supported: // connection type not supported
+				case (byte)eConnectError.e_connection_option_not_supported: // connection option not supported
 					return FALCON_E_REQUESTEDLAYER_NOT_SUPPORTED_BY_EDI;
 				default:
 					return 0;
@@ -1346,7 +1340,7 @@ namespace FalconEibnetEdi
 				lock (this)
 				{
 					CustomMessageEventHelper evHelper = new CustomMessageEventHelper((ICustomcEmiMessageEvent) pUnkSink);
-					_newMessageHandlers += new EibnetLocalDownloadConnector.NewMessageDelegate(evHelper.NewMessage);
+					_newMessageHandlers += new NewMessageDelegate(evHelper.NewMessage);
 					pdwCookie = evHelper.GetCookie();
 					int advised = _newMessageHandlers.GetInvocationList().GetLength(0);
 					_log.LogInfo("EibnetTunnelingConnector::Advise() --> Cookie=" + evHelper.GetCookie() + " AdvisedCount=" + advised);
@@ -1758,7 +1752,7 @@ namespace FalconEibnetEdi
 		}
 
 		/// <summary>
-		/// lifeunti timecheck can be enabled by set LifeTimeCheckEnabled
+		/// lifetime check can be enabled by setting LifeTimeCheck
 		/// </summary>
 		public LifeTimeCheck LifeTimeCheck
 		{
@@ -1831,14 +1825,14 @@ namespace FalconEibnetEdi
 				Int16 nmaxAPDULen = 14;
 				try
 				{
-					byte[] value = _conDevMgmt.ReadProperty(DeviceObjectType, PidMaxApduLength, 1, 1);
-					if (value.Length == 8 || value.Length == 9) // can be either one byte or two byte property value -> depends on send-apdu-length
+					byte[] response = _conDevMgmt.ReadProperty(DeviceObjectType, PidMaxApduLength, 1, 1);
+					if (response.Length == 8 || response.Length == 9) // can be either one byte or two byte property value -> depends on send-apdu-length
 					{
-						nmaxAPDULen = value[7];
-						if (value.Length == 9)
+						nmaxAPDULen = response[7];
+						if (response.Length == 9)
 						{
 							nmaxAPDULen *= 256;
-							nmaxAPDULen += value[8];
+							nmaxAPDULen += response[8];
 						}
 						_log.LogInfo(String.Format("MaxAPDULen read from device {0}", nmaxAPDULen));
 					}
@@ -1880,9 +1874,9 @@ namespace FalconEibnetEdi
 							// reply serial number
 							telegram.Resize(telegram.Length + 2);
 							telegram.Service = cEmiTelegram.cEmiService.DevicePropertyDescriptionInd;
-							UInt16 udummy = EibnetTunnelingConnector.GetUnsignedShortFromByteArray(_conDevMgmt.ReadPropertyValues(IpParameterObjectType, PidSerialNumber, 1, 1));
-							telegram[telegram.ServiceInformationStart + 3] = (byte)(udummy >> 8);
-							telegram[telegram.ServiceInformationStart + 4] = (byte)(udummy & 0xff);
+							UInt16 serialNumber = EibnetTunnelingConnector.GetUnsignedShortFromByteArray(_conDevMgmt.ReadPropertyValues(IpParameterObjectType, PidSerialNumber, 1, 1));
+							telegram[telegram.ServiceInformationStart + 3] = (byte)(serialNumber >> 8);
+							telegram[telegram.ServiceInformationStart + 4] = (byte)(serialNumber & 0xff);
 							SendMessageToClient(CreateFalconMessage2FromcEmiTelegram(telegram), true);
 						}
 						// special handling for delivery of an ia to the device
@@ -1988,10 +1982,10 @@ namespace FalconEibnetEdi
 						if (telegram.Length == 11 && telegram.Data[telegram.ServiceInformationStart + 7] == 0x03 && telegram.Data[telegram.ServiceInformationStart + 8] == 0x80)
 						{
 							_conDevMgmt.Disconnect();
-							System.Diagnostics.Stopwatch timerCircuitProtection = new System.Diagnostics.Stopwatch();
-							timerCircuitProtection.Start();
+							System.Diagnostics.Stopwatch reconnectTimer = new System.Diagnostics.Stopwatch();
+							reconnectTimer.Start();
 							while (_conDevMgmt.State != CEibnetIpConnection.ConnectionState.Connected
-								&& timerCircuitProtection.ElapsedMilliseconds < 4000)
+								&& reconnectTimer.ElapsedMilliseconds < 4000)
 							{
 								System.Threading.Thread.Sleep(300);
 								try
