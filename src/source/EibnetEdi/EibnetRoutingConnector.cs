@@ -28,7 +28,7 @@ namespace FalconEibnetEdi
 		EIBA.Interop.Falcon.IEdicEmi
 	{
 		#region members
-		// default HPAI
+		// default individual address
 		const int DefaultIA = 0xff01;
 		const string IARegValueName = "IAforRoutingEDI";
 
@@ -49,7 +49,7 @@ namespace FalconEibnetEdi
 		
 		public delegate void NewMessageDelegate(EIBA.Interop.Falcon.FalconMessage2 msg);
 		// the only way to initialize an event being a class member
-		private NewMessageDelegate b = null;
+		private NewMessageDelegate _newMessageHandler = null;
 		private byte busmonSeqCounter;
 
 		public const uint FALCON_E_OPEN_IN_DIFFERENT_LAYER = 0xC0042A41;   
@@ -81,12 +81,12 @@ namespace FalconEibnetEdi
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add
 			{
-				b += value;
+				_newMessageHandler += value;
 			}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove
 			{
-				b -= value;
+				_newMessageHandler -= value;
 			}
 		}
 
@@ -106,11 +106,11 @@ namespace FalconEibnetEdi
 						EIBA.Interop.Falcon.FalconMessage2 msg = (EIBA.Interop.Falcon.FalconMessage2) lstTelegramsToEvent[0];
 						lstTelegramsToEvent.RemoveAt(0);
 						//fire event to all advised clients
-						NewMessageDelegate nv = b;
+						NewMessageDelegate nv = _newMessageHandler;
 						if (nv != null)
 						{
-							EIBA.Interop.Falcon.EibService _ocet = (EIBA.Interop.Falcon.EibService) msg.rMessage.cData[0];
-							slog.LogInfo("NewMessage: " + msg.eService + "; Data[0] = " + _ocet);
+							EIBA.Interop.Falcon.EibService service = (EIBA.Interop.Falcon.EibService) msg.rMessage.cData[0];
+							slog.LogInfo("NewMessage: " + msg.eService + "; Data[0] = " + service);
 							nv(msg);
 						}
 					}
@@ -171,14 +171,14 @@ namespace FalconEibnetEdi
 					byte[] newData = new byte[Telegram.Data.Length + 1];
 					Telegram.Data.CopyTo(newData, 0);
 					Telegram.Data = newData;
-					byte _ocet = 0xFF;
+					byte crc = 0xFF;
 					for (int i = Telegram.ServiceInformationStart;
 						i < (Telegram.Length-1);
 						++i)
 					{
-						_ocet ^= Telegram[i];
+						crc ^= Telegram[i];
 					}
-					newData[newData.Length -1] = _ocet;
+					newData[newData.Length -1] = crc;
 				}
 
 				EIBA.Interop.Falcon.FalconMessage2 msg2 = CreateFalconMessage2FromcEmiTelegram(Telegram);
@@ -211,10 +211,9 @@ namespace FalconEibnetEdi
 		{
 			try
 			{
-				DateTime currservtime = DateTime.Now;
-				long remdatetime = currservtime.ToFileTime();
-				msgFalcon.rTime.dwHighDateTime = (uint) (remdatetime >> 32);
-				msgFalcon.rTime.dwLowDateTime = (uint) (remdatetime); 
+				long fileTime = DateTime.Now.ToFileTime();
+				msgFalcon.rTime.dwHighDateTime = (uint) (fileTime >> 32);
+				msgFalcon.rTime.dwLowDateTime = (uint) (fileTime); 
 
 				if (_log.InfoLogOn)
 				{
@@ -463,7 +462,7 @@ namespace FalconEibnetEdi
 			
 			XmlTextReader reader = null;
 			XmlElement xmlEntry = null;
-			XmlNode xmlEntryFalcon = null;
+			XmlNode xmlUserSettings = null;
 
 			try
 			{
@@ -474,29 +473,29 @@ namespace FalconEibnetEdi
 				xmlDocument.Load(reader);
                
 				// check if entry exists
-				xmlEntryFalcon = xmlDocument.SelectSingleNode("configuration/userSettings");
-				if (xmlEntryFalcon == null)
+				xmlUserSettings = xmlDocument.SelectSingleNode("configuration/userSettings");
+				if (xmlUserSettings == null)
 				{
 					CreateDefaultFile(ref xmlDocument);
-					xmlEntryFalcon = xmlDocument.SelectSingleNode("configuration/userSettings");
+					xmlUserSettings = xmlDocument.SelectSingleNode("configuration/userSettings");
 				}
 			}
 			catch (FileNotFoundException)
 			{	
 				CreateDefaultFile(ref xmlDocument);
-				xmlEntryFalcon = xmlDocument.SelectSingleNode("configuration/userSettings");
+				xmlUserSettings = xmlDocument.SelectSingleNode("configuration/userSettings");
 			}
 			catch (DirectoryNotFoundException)
 			{
 				CreateDefaultFile(ref xmlDocument);
-				xmlEntryFalcon = xmlDocument.SelectSingleNode("configuration/userSettings");
+				xmlUserSettings = xmlDocument.SelectSingleNode("configuration/userSettings");
 			}
 			catch (Exception e)
 			{
 				_log.LogError("EibnetRoutingConnector::GetXMLEntryTagNode: " + e.ToString());
 
 				CreateDefaultFile(ref xmlDocument);
-				xmlEntryFalcon = xmlDocument.SelectSingleNode("configuration/userSettings");
+				xmlUserSettings = xmlDocument.SelectSingleNode("configuration/userSettings");
 			}
 			finally
 			{
@@ -506,14 +505,14 @@ namespace FalconEibnetEdi
 			//check if falcon exist
 			try
 			{
-				if (xmlEntryFalcon != null)
+				if (xmlUserSettings != null)
 				{
-					XmlNodeList xmlEntryList = xmlEntryFalcon.SelectNodes("entry");
-					if (xmlEntryFalcon.SelectSingleNode("entry[@name='falcon']") == null)
+					XmlNodeList xmlEntryList = xmlUserSettings.SelectNodes("entry");
+					if (xmlUserSettings.SelectSingleNode("entry[@name='falcon']") == null)
 					{
 						xmlEntry = xmlDocument.CreateElement("entry");
 						xmlEntry.SetAttribute("name", "falcon");
-						xmlEntryFalcon.AppendChild(xmlEntry);
+						xmlUserSettings.AppendChild(xmlEntry);
 						xmlDocument.Save(GetConfigFileName());
 					}
 					else
@@ -690,7 +689,7 @@ namespace FalconEibnetEdi
 					false,
 					Nic);
 
-				return 0;
+				return EIBA.Interop.Falcon.DeviceOpenError.EDISuccess;
 			}
 			catch (Exception e)
 			{
@@ -718,7 +717,7 @@ namespace FalconEibnetEdi
 					true,
 					Nic);
 
-				return 0;
+				return EIBA.Interop.Falcon.DeviceOpenError.EDISuccess;
 			}
 			catch (Exception e)
 			{
@@ -737,13 +736,13 @@ namespace FalconEibnetEdi
 
 		public void OpenDriver(object Parameters, ref EIBA.Interop.Falcon.DeviceOpenError eError)
 		{
-			bool c3rdGenIsConnected;
+			bool bConnected;
 			lock(this)
 			{
 				_driverOpenCount++;
-				c3rdGenIsConnected = (_routingCon != null) && (_routingCon.Enabled);
+				bConnected = (_routingCon != null) && (_routingCon.Enabled);
 
-				if (!c3rdGenIsConnected)
+				if (!bConnected)
 				{
 					GetIAFromRegistry();
 				}
@@ -832,11 +831,11 @@ namespace FalconEibnetEdi
 			String sTelegram = String.Format("{0}-{1}-{2} {3}:{4}:{5}.{6}\t", dt.Year.ToString("d4"), dt.Month.ToString("d2"), dt.Day.ToString("d2"), dt.Hour.ToString("d2"), dt.Minute.ToString("d2"), dt.Second.ToString("d2"), dt.Millisecond.ToString("d3"));
 
 			// format telegram data as string
-			byte[] unsafeData = msgFalcon.rMessage.cData;
+			byte[] data = msgFalcon.rMessage.cData;
 			int len = msgFalcon.rMessage.wLength; 
 			for (int i = 0; i < len; ++i)
 			{
-				sTelegram = sTelegram + "0x" + unsafeData[i].ToString("X2") + " ";
+				sTelegram = sTelegram + "0x" + data[i].ToString("X2") + " ";
 			}
 			return sTelegram;
 		}
@@ -948,19 +947,19 @@ namespace FalconEibnetEdi
 
 						// handle .req
 						// is it iOTypeID ADDITIONAL_INDIVIDUAL_ADDRESSES
-						if (telEmi[(int) telEmi.ServiceInformationStart + 0] == 0x02 && telEmi[(int) telEmi.ServiceInformationStart + 1] == 0x00 && telEmi[(int) telEmi.ServiceInformationStart + 2] == 0x4E)
+						if (telEmi[telEmi.ServiceInformationStart + 0] == 0x02 && telEmi[telEmi.ServiceInformationStart + 1] == 0x00 && telEmi[telEmi.ServiceInformationStart + 2] == 0x4E)
 						{
 							telEmi.Resize(telEmi.Length + 2);
 							telEmi.Service = cEmiTelegram.cEmiService.M_PropRead_Con;
-							telEmi[(int) telEmi.ServiceInformationStart + 3] = 0x09;
-							telEmi[(int) telEmi.ServiceInformationStart + 4] = 0x1a;
+							telEmi[telEmi.ServiceInformationStart + 3] = 0x09;
+							telEmi[telEmi.ServiceInformationStart + 4] = 0x1a;
 						
 							// give it to the client
 							SendMessageToClient(CreateFalconMessage2FromcEmiTelegram(telEmi), true);
 						}
 
 						// is it iOTypeID ADDRESS_TABLE
-						if (telEmi[(int) telEmi.ServiceInformationStart + 0] == 0x02 && telEmi[(int) telEmi.ServiceInformationStart + 1] == 0x01 && telEmi[(int) telEmi.ServiceInformationStart + 2] == 0x17)
+						if (telEmi[telEmi.ServiceInformationStart + 0] == 0x02 && telEmi[telEmi.ServiceInformationStart + 1] == 0x01 && telEmi[telEmi.ServiceInformationStart + 2] == 0x17)
 						{
 							//translate PWRITE ADDRESS_TABLE et al. to a Gateway command -- set IA
 							bool dummy1 = false;
@@ -973,7 +972,7 @@ namespace FalconEibnetEdi
 								if(telEmi.Service == cEmiTelegram.cEmiService.M_PropWrite_Req) 
 								{
 									// set ia
-									_lLocalIndividualAddress = (telEmi[(int) telEmi.ServiceInformationStart + 3] << 8) + telEmi[(int) telEmi.ServiceInformationStart + 4];
+									_lLocalIndividualAddress = (telEmi[telEmi.ServiceInformationStart + 3] << 8) + telEmi[telEmi.ServiceInformationStart + 4];
 
 									//store IA in xml
 									XmlDocument xmlDocument = new XmlDocument();
@@ -990,8 +989,8 @@ namespace FalconEibnetEdi
 									// read ia
 									telEmi.Resize(telEmi.Length + 2);
 									telEmi.Service = cEmiTelegram.cEmiService.M_PropRead_Con;
-									telEmi[(int) telEmi.ServiceInformationStart + 3] = (byte) (_lLocalIndividualAddress >> 8);
-									telEmi[(int) telEmi.ServiceInformationStart + 4] = (byte) _lLocalIndividualAddress;
+									telEmi[telEmi.ServiceInformationStart + 3] = (byte) (_lLocalIndividualAddress >> 8);
+									telEmi[telEmi.ServiceInformationStart + 4] = (byte) _lLocalIndividualAddress;
 									
 									// give it to the client
 									SendMessageToClient(CreateFalconMessage2FromcEmiTelegram(telEmi), true);
@@ -1060,7 +1059,7 @@ namespace FalconEibnetEdi
 			uint tickCountVal = GetTickCount();
 			if ((tickCountVal - _lastTickCount) < _delayInMsBetweenSend)
 			{
-				Thread.Sleep((int)((uint)_delayInMsBetweenSend - (tickCountVal - _lastTickCount)));
+				Thread.Sleep((int)(_delayInMsBetweenSend - (tickCountVal - _lastTickCount)));
 			}
 			_lastTickCount = GetTickCount();
 			_routingCon.Write(tel);
@@ -1159,10 +1158,10 @@ namespace FalconEibnetEdi
 				{
 					//create an instance of CustomMessageEventHelper which is now the one that really registers for the event
 					CustomMessageEventHelper cmeh = new CustomMessageEventHelper((EIBA.Interop.Falcon.ICustomcEmiMessageEvent) pUnkSink);
-					b += new NewMessageDelegate(cmeh.NewMessage);
+					_newMessageHandler += new NewMessageDelegate(cmeh.NewMessage);
 					//pass the pointer to the registered COM object as cookie back to the caller
 					pdwCookie = cmeh.GetCookie();
-					int nAdvisedCount = b.GetInvocationList().GetLength(0);
+					int nAdvisedCount = _newMessageHandler.GetInvocationList().GetLength(0);
 					_log.LogInfo("EibnetRoutingConnector::Advise() --> Cookie=" + cmeh.GetCookie() + " AdvisedCount=" + nAdvisedCount);
 				}
 			}
@@ -1181,14 +1180,14 @@ namespace FalconEibnetEdi
                 lock(this)
 				{
 					_log.LogInfo("EibnetRoutingConnector::UnadviseAll()");
-					if (b != null)
+					if (_newMessageHandler != null)
 					{
-						Delegate[] al = b.GetInvocationList();
+						Delegate[] al = _newMessageHandler.GetInvocationList();
 						foreach(Delegate d in al)
 						{
 							_log.LogInfo("EibnetRoutingConnector::UnadviseAll() --> unadvise client (Cookie=" + ((CustomMessageEventHelper) d.Target).GetCookie() + ")");
 							((CustomMessageEventHelper) d.Target).Clear();
-							b -= (NewMessageDelegate) d;
+							_newMessageHandler -= (NewMessageDelegate) d;
 						}
 					}
 				}
@@ -1206,17 +1205,17 @@ namespace FalconEibnetEdi
 			{
                 lock(this)
 				{
-					if (b != null)
+					if (_newMessageHandler != null)
 					{
-						Delegate[] al = b.GetInvocationList();
+						Delegate[] al = _newMessageHandler.GetInvocationList();
 						foreach(Delegate d in al)
 						{
 							CustomMessageEventHelper cmeh = (CustomMessageEventHelper) d.Target;
 							//find the correct client to unadvise
 							if (dwCookie == cmeh.GetCookie())
 							{
-								int nAdvisedCount = b.GetInvocationList().GetLength(0);
-								b -= (NewMessageDelegate) d;
+								int nAdvisedCount = _newMessageHandler.GetInvocationList().GetLength(0);
+								_newMessageHandler -= (NewMessageDelegate) d;
 								nAdvisedCount--;
 								_log.LogInfo("EibnetRoutingConnector::Unadvise() Cookie=" + cmeh.GetCookie() + " AdvisedCount=" + nAdvisedCount);
 								cmeh.Clear();
@@ -1267,7 +1266,7 @@ namespace FalconEibnetEdi
 			newDiag.ft = msg.rTime;
 			newDiag.vbReceived = (short) (bReceived ? 0xffff : 0x0000);
 			// copy message (no memcpy available)
-			newDiag.msg.wLength = (ushort) msg.rMessage.wLength; 
+			newDiag.msg.wLength = msg.rMessage.wLength; 
 			newDiag.msg.cData = (byte[]) msg.rMessage.cData.Clone();
 
 			// finally add it to the queue
@@ -1318,11 +1317,11 @@ namespace FalconEibnetEdi
                     
 					plMessages = nMessages;
 
-					int i1 = lstDiagTelegrams.Count - 1;
-					for (int i2 = nMessages - 1; i2 >= 0; --i2)
+					int lastIndex = lstDiagTelegrams.Count - 1;
+					for (int i = nMessages - 1; i >= 0; --i)
 					{
-						Marshal.StructureToPtr((EIBA.Interop.Falcon.EdiDiagnosticcEmiTelegram) lstDiagTelegrams[i1], new IntPtr(memBlock.ToInt64() + i2 * tSize), false);
-						--i1;
+						Marshal.StructureToPtr((EIBA.Interop.Falcon.EdiDiagnosticcEmiTelegram) lstDiagTelegrams[lastIndex], new IntPtr(memBlock.ToInt64() + i * tSize), false);
+						--lastIndex;
 					}
 					lstDiagTelegrams.RemoveRange(lstDiagTelegrams.Count - nMessages, nMessages);
 				}
